@@ -316,6 +316,16 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker
 
         private static NamedPipeServerStream CreatePipe(string pipeName)
         {
+            // Mono has no Windows ACLs, so on Unix the same pipe is created without PipeSecurity.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return new NamedPipeServerStream(
+                    pipeName,
+                    PipeDirection.InOut,
+                    1,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous,
+                    PipeBufferBytes,
+                    PipeBufferBytes);
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
             {
                 if (identity.User == null)
@@ -384,8 +394,13 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker
             {
                 using (Process parent = Process.GetProcessById(_settings.ParentProcessId))
                     return !parent.HasExited &&
-                        parent.StartTime.ToUniversalTime().Ticks ==
-                        _settings.ParentProcessStartTimeUtcTicks;
+                        (parent.StartTime.ToUniversalTime().Ticks ==
+                         _settings.ParentProcessStartTimeUtcTicks ||
+                         // On Unix each process estimates the boot time that StartTime rests
+                         // on, so the same parent reads a few milliseconds apart here and there.
+                         Environment.OSVersion.Platform == PlatformID.Unix &&
+                         Math.Abs(parent.StartTime.ToUniversalTime().Ticks -
+                                  _settings.ParentProcessStartTimeUtcTicks) < TimeSpan.TicksPerSecond);
             }
             catch (ArgumentException)
             {

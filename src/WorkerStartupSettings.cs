@@ -40,7 +40,8 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker
                 throw new InvalidOperationException("Некорректный PID родительского AutoCAD.");
             long startTicks;
             // These are the parent's start time in UTC ticks. ParentMatches compares them for
-            // exact equality, so any rounding by the parent makes the match fail.
+            // exact equality on Windows, so any rounding by the parent makes the match fail there;
+            // on Unix it allows a difference under one second.
             if (!long.TryParse(
                     ReadRequired("SELROVEL_GEOMAPPING_PARENT_START_UTC_TICKS"),
                     NumberStyles.None,
