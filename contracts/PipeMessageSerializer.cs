@@ -11,7 +11,7 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker.Contracts
     /// </summary>
     public static class PipeMessageSerializer
     {
-        public const int MaxMessageBytes = 16 * 1024 * 1024;
+        private const int MaxMessageBytes = 16 * 1024 * 1024;
 
         /// <summary>
         /// Throws EndOfStreamException when the stream ends before a frame starts, and
@@ -37,8 +37,6 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker.Contracts
         public static void Write<T>(Stream stream, T message)
         {
             byte[] body = ToJson(message);
-            if (body.Length > MaxMessageBytes)
-                throw new InvalidDataException("Сообщение превышает допустимую длину.");
             stream.Write(BitConverter.GetBytes(body.Length), 0, 4);
             stream.Write(body, 0, body.Length);
             stream.Flush();

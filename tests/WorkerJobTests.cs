@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using SELROVEL.GenPlan.GeoMapping.Client;
 using SELROVEL.GenPlan.GeoMapping.Worker.Contracts;
 using Xunit;
@@ -35,9 +36,9 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker.Tests
                 var there = Transform(session, "EPSG:4326", "EPSG:32637", new[] { 37.6173, 38.0 }, new[] { 55.7558, 56.0 });
                 Assert.Equal(413224.1, there.X[0], 1);
                 Assert.Equal(6179767.0, there.Y[0], 1);
+                Assert.Equal(437633.4, there.X[1], 1);
                 var back = Transform(session, "EPSG:32637", "EPSG:4326", there.X, there.Y);
-                Assert.Equal(new[] { 37.6173, 38.0 }, back.X, new Tolerance());
-                Assert.Equal(new[] { 55.7558, 56.0 }, back.Y, new Tolerance());
+                Assert.Equal(new[] { 37.6173, 38.0, 55.7558, 56.0 }, new[] { back.X[0], back.X[1], back.Y[0], back.Y[1] }.Select(value => Math.Round(value, 7)));
             }
         }
 
@@ -159,12 +160,6 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker.Tests
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "SELROVEL", "GenPlan", "GeoMapping", "Logs", "Worker-" + workerProcessId + ".log");
-        }
-
-        private sealed class Tolerance : System.Collections.Generic.IEqualityComparer<double>
-        {
-            public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-7;
-            public int GetHashCode(double value) => 0;
         }
     }
 }

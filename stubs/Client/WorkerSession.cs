@@ -13,16 +13,15 @@ namespace SELROVEL.GenPlan.GeoMapping.Client
         private const int ConnectTimeoutMilliseconds = 30000;
 
         private readonly NamedPipeClientStream _pipe;
-        private readonly int _parentProcessId;
-        private readonly long _parentStartTicks;
+        private readonly WorkerHandshakeRequest _parent;
 
-        private WorkerSession(Process worker, NamedPipeClientStream pipe, string sessionToken, Process parent)
+        private WorkerSession(
+            Process worker, NamedPipeClientStream pipe, string sessionToken, WorkerHandshakeRequest parent)
         {
             Worker = worker;
             _pipe = pipe;
             SessionToken = sessionToken;
-            _parentProcessId = parent.Id;
-            _parentStartTicks = parent.StartTime.ToUniversalTime().Ticks;
+            _parent = parent;
         }
 
         public Process Worker { get; }
@@ -36,16 +35,22 @@ namespace SELROVEL.GenPlan.GeoMapping.Client
         {
             string pipeName = "SELROVEL.GeoMapping." + Guid.NewGuid().ToString("N");
             string sessionToken = Guid.NewGuid().ToString("N");
+            var handshake = new WorkerHandshakeRequest
+            {
+                ParentProcessId = parent.Id,
+                ParentProcessStartTimeUtcTicks = parent.StartTime.ToUniversalTime().Ticks
+            };
             var startInfo = new ProcessStartInfo(Path.GetFullPath(workerPath)) { UseShellExecute = false };
             startInfo.EnvironmentVariables["SELROVEL_GEOMAPPING_PIPE_NAME"] = pipeName;
             startInfo.EnvironmentVariables["SELROVEL_GEOMAPPING_SESSION_TOKEN"] = sessionToken;
-            startInfo.EnvironmentVariables["SELROVEL_GEOMAPPING_PARENT_PID"] = parent.Id.ToString();
+            startInfo.EnvironmentVariables["SELROVEL_GEOMAPPING_PARENT_PID"] =
+                handshake.ParentProcessId.ToString();
             startInfo.EnvironmentVariables["SELROVEL_GEOMAPPING_PARENT_START_UTC_TICKS"] =
-                parent.StartTime.ToUniversalTime().Ticks.ToString();
+                handshake.ParentProcessStartTimeUtcTicks.ToString();
             Process worker = Process.Start(startInfo);
             var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
             pipe.Connect(ConnectTimeoutMilliseconds);
-            return new WorkerSession(worker, pipe, sessionToken, parent);
+            return new WorkerSession(worker, pipe, sessionToken, handshake);
         }
 
         /// <summary>A version 1 request with a new id and this session's token.</summary>
@@ -64,11 +69,7 @@ namespace SELROVEL.GenPlan.GeoMapping.Client
         /// <summary>The handshake payload that names this session's parent.</summary>
         public string CreateHandshakePayload()
         {
-            return PipeMessageSerializer.SerializePayload(new WorkerHandshakeRequest
-            {
-                ParentProcessId = _parentProcessId,
-                ParentProcessStartTimeUtcTicks = _parentStartTicks
-            });
+            return PipeMessageSerializer.SerializePayload(_parent);
         }
 
         public WorkerResponse Send(WorkerRequest request)
