@@ -25,7 +25,7 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker
 
         public static WorkerLog Create()
         {
-            string directory = System.IO.Path.Combine(
+            string directory = Path.Combine(
                 Environment.GetFolderPath(
                     Environment.SpecialFolder.LocalApplicationData),
                 "SELROVEL",
@@ -34,7 +34,7 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker
                 "Logs");
             // The file name includes this process's PID so concurrent workers don't write to the
             // same log.
-            string path = System.IO.Path.Combine(
+            string path = Path.Combine(
                 directory,
                 "Worker-" + Process.GetCurrentProcess().Id.ToString(
                     CultureInfo.InvariantCulture) + ".log");
