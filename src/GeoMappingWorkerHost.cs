@@ -209,9 +209,8 @@ namespace SELROVEL.GenPlan.GeoMapping.Worker
                     "PROTOCOL_VERSION_MISMATCH",
                     WorkerErrorCategory.Protocol,
                     "Версия протокола клиента не совпадает с версией Worker.");
-            Guid parsedRequestId;
             // The request id must be a 32-digit hex GUID with no dashes ("N" format).
-            if (!Guid.TryParseExact(request.RequestId, "N", out parsedRequestId))
+            if (!Guid.TryParseExact(request.RequestId, "N", out _))
                 throw new WorkerFailureException(
                     "REQUEST_ID_INVALID",
                     WorkerErrorCategory.Protocol,
